@@ -51,12 +51,6 @@ public class StageEntry : MonoBehaviour
             PlayerPrefs.Save();
         }
 
-        // Marks levels 1, 21, 41, 61 and 81 as unlocked with score 0; keys with no value stay
-        // locked.
-        for (int i = 1; i < 100; i += 20)
-            if (!PlayerPrefs.HasKey($"s{i}"))
-                PlayerPrefs.SetInt($"s{i}", 0);
-
         for (int i = 0; i < 60; i++)
         {
             boxes[i] = Instantiate(box);
@@ -82,6 +76,12 @@ public class StageEntry : MonoBehaviour
     {
         if (!started)
             return;
+
+        // Marks levels 1, 21, 41, 61 and 81 as unlocked with score 0; keys with no value stay
+        // locked.
+        for (int i = 1; i < 100; i += 20)
+            if (!PlayerPrefs.HasKey($"s{i}"))
+                PlayerPrefs.SetInt($"s{i}", 0);
 
         int total = 0;
         for (int i = 0; i < 60; i++)
