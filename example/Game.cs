@@ -130,7 +130,16 @@ public class Game {
         return go;
     }
 
-    private static (int, int) Cell(Vector3 p, int columns, int rows) {
+    /// <summary>
+    /// The board's columns and rows, as Load scales the plane to them.
+    /// </summary>
+    private (int, int) Size() {
+        Vector3 scale = main.gamePlane.transform.localScale;
+        return ((int)MathF.Round(10 * scale.x), (int)MathF.Round(10 * scale.z));
+    }
+
+    private (int, int) Cell(Vector3 p) {
+        (int columns, int rows) = Size();
         return ((int)MathF.Floor(p.x + columns / 2f), (int)MathF.Floor(p.z + rows / 2f));
     }
 
@@ -152,8 +161,7 @@ public class Game {
             buttons[n - 1].onClick.Invoke();
         }
         else if (w.Length == 4 && w[0] == "drag" && main.gamePlane.activeSelf) {
-            Vector3 scale = main.gamePlane.transform.localScale;
-            GameObject ball = Loop.roots.SelectMany(r => r.Tree()).FirstOrDefault(g => g.activeInHierarchy && g.GetComponent<SphereCollider>() != null && Cell(g.transform.position, (int)MathF.Round(10 * scale.x), (int)MathF.Round(10 * scale.z)) == (Digits.IndexOf(w[1]), Digits.IndexOf(w[2])));
+            GameObject ball = Loop.roots.SelectMany(r => r.Tree()).FirstOrDefault(g => g.activeInHierarchy && g.GetComponent<SphereCollider>() != null && Cell(g.transform.position) == (Digits.IndexOf(w[1]), Digits.IndexOf(w[2])));
             int dir = Array.IndexOf(new[] { "left", "up", "right", "down" }, w[3]);
             if (ball != null && dir >= 0) {
                 Input.mouse = new[] { Vector2.left, Vector2.up, Vector2.right, Vector2.down }[dir];
@@ -175,12 +183,11 @@ public class Game {
             Show(canvas, lines);
         }
         if (main.gamePlane.activeSelf) {
-            Vector3 scale = main.gamePlane.transform.localScale;
-            int columns = (int)MathF.Round(10 * scale.x), rows = (int)MathF.Round(10 * scale.z);
+            (int columns, int rows) = Size();
             char[][] board = Enumerable.Range(0, rows).Select(r => new string('.', columns).ToCharArray()).ToArray();
             IEnumerable<GameObject> shown = Loop.roots.Where(r => r.GetComponent<Canvas>() == null).SelectMany(r => r.Tree());
             foreach (GameObject g in shown.Where(g => g.activeInHierarchy && g.name.Replace("(Clone)", "").Length == 1 && g.transform.position.y >= 0).OrderBy(g => g.GetComponent<Ball>() != null)) {
-                (int c, int r) = Cell(g.transform.position, columns, rows);
+                (int c, int r) = Cell(g.transform.position);
                 if (c >= 0 && c < columns && r >= 0 && r < rows) {
                     board[r][c] = g.name[0];
                 }

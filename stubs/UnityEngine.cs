@@ -46,7 +46,7 @@ namespace UnityEngine {
             Dictionary<object, object> map = new Dictionary<object, object>();
             GameObject copy = Clone(original, null, map);
             copy.name = original.name + "(Clone)";
-            foreach (KeyValuePair<object, object> p in map.Where(p => p.Key is Component).ToList()) {
+            foreach (KeyValuePair<object, object> p in map.Where(p => p.Key is Component)) {
                 for (Type t = p.Key.GetType(); t != typeof(Component); t = t.BaseType) {
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)) {
                         object v = f.GetValue(p.Key);
@@ -330,7 +330,7 @@ namespace UnityEngine {
         public static readonly List<GameObject> roots = new List<GameObject>();
 
         public static void Frame() {
-            List<MonoBehaviour> all = roots.ToList().SelectMany(r => r.Tree()).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
+            List<MonoBehaviour> all = roots.SelectMany(r => r.Tree()).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
             foreach (string method in new[] { "Start", "Update", "OnGUI" }) {
                 foreach (MonoBehaviour m in all) {
                     if (!m.isDestroyed && m.gameObject.activeInHierarchy && m.hasStarted == (method != "Start")) {
