@@ -163,7 +163,9 @@ public class Ball : MonoBehaviour {
     public void OnDestroy() {
         children = null;
         parent = null;
-        Destroy(ball2D);
+        if (ball2D != null) {
+            Destroy(ball2D.gameObject);
+        }
         Destroy(gameObject);
     }
 }

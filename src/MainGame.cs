@@ -59,6 +59,9 @@ public class MainGame : MonoBehaviour {
     }
     
     public void LeaveStage() {
+        foreach (GameOver g in canvas[2].gameObject.GetComponentsInChildren<GameOver>()) {
+            Destroy(g.gameObject);
+        }
         OpenCanvas(1);
         gamePlane.SetActive(false);
         foreach (Ball k in balls) {

@@ -156,7 +156,10 @@ public class GameTests {
         string view = Click("Back");
         Assert.Contains("[1] 1 - - -", view);
         Assert.DoesNotContain("Moves", view);
-        Assert.DoesNotContain(Loop.roots.SelectMany(r => r.Tree()), g => g.GetComponent<Ball>() != null || g.name == "#(Clone)");
+        Assert.DoesNotContain(Loop.roots.SelectMany(r => r.Tree()), g => g.GetComponent<Ball>() != null || g.name == "#(Clone)" || g.name.StartsWith("ball2D_"));
+        Do("click 1", "drag 1 1 right");
+        Click("Back");
+        Assert.DoesNotContain("Best", Do("click 1"));
     }
 
     [Fact]
@@ -175,6 +178,7 @@ public class GameTests {
         Play(1);
         Do("drag 1 1 right");
         Assert.Contains("Stage 1 - 2", Click("Next"));
+        Assert.Equal(2, Loop.roots.SelectMany(r => r.Tree()).Count(g => g.name.StartsWith("ball2D_")));
         Do("drag 1 1 right", "drag 4 1 up");
         string view = Click("Retry");
         Assert.Contains("Moves: 0", view);
