@@ -438,8 +438,8 @@ public class MainGame : MonoBehaviour {
     }
     
     private void Update() {
-        foreach (GameObject gameObject in vortex) {
-            gameObject.GetComponent<Transform>().Rotate(0, -60 * Time.deltaTime, 0);
+        foreach (GameObject go in vortex) {
+            go.GetComponent<Transform>().Rotate(0, -60 * Time.deltaTime, 0);
         }
     }
 }
