@@ -49,11 +49,9 @@ public class Ball : MonoBehaviour {
     public int GetNext() {
         int t = Camera.main.GetComponent<MainGame>().MoveBall(this);
         if (parent == this && t >= 0) {
-            int[] p = new int[children.Count];
             bool m = true;
             for (int i = 0; i < children.Count; i++) {
-                p[i] = Camera.main.GetComponent<MainGame>().MoveBall(children[i]);
-                m &= p[i] >= 0;
+                m &= Camera.main.GetComponent<MainGame>().MoveBall(children[i]) >= 0;
             }
             if (!m) {
                 t = -1;
