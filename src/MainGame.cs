@@ -99,7 +99,6 @@ public class MainGame : MonoBehaviour {
         while (others.Count > 0) {
             Destroy(others.Pop());
         }
-        balls.Clear();
         targets.Clear();
         // Stages 1, 24, 41 and 44 show tutorial panels 0 to 3.
         if (index == 1 || index == 24 || index == 41 || index == 44) {
