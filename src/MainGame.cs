@@ -111,10 +111,10 @@ public class MainGame : MonoBehaviour {
         float x = 0, y = 0;
         // The x start of the row of 2D ball icons is 270 when language is true and 370 otherwise.
         int i = MultyLanguage.language ? 270 : 370, j = 0;
-        foreach (string line in statements[chapter - 1][stage].Split(' ')) {
-            if (line[0] == '#') {
-                xx = ToNum(line[1]);
-                zz = ToNum(line[2]);
+        foreach (string token in statements[chapter - 1][stage].Split(' ')) {
+            if (token[0] == '#') {
+                xx = ToNum(token[1]);
+                zz = ToNum(token[2]);
                 state = new int[xx * zz];
                 gamePlane.GetComponent<Transform>().localScale = new Vector3(xx / 10.0f, 1, zz / 10.0f);
                 for (int k = 0; k < state.Length; k++) {
@@ -125,15 +125,15 @@ public class MainGame : MonoBehaviour {
                 }
                 x = -0.5f * xx;
                 y = -0.5f * zz;
-                if (line.Length == 4) {
+                if (token.Length == 4) {
                     Camera.main.transform.position = new Vector3(0, 13.5f, -1);
                 }
             }
-            else if (line[0] >= '1' && line[0] <= '9' || line[0] >= 'a' && line[0] <= 'f') {
-                int t = ToNum(line[0]);
-                if (line.Length == 3 || line.Length == 6) {
+            else if (token[0] >= '1' && token[0] <= '9' || token[0] >= 'a' && token[0] <= 'f') {
+                int t = ToNum(token[0]);
+                if (token.Length == 3 || token.Length == 6) {
                     // Positions are given as column then row; index = row * xx + column.
-                    int p = ToNum(line[2]) * xx + ToNum(line[1]);
+                    int p = ToNum(token[2]) * xx + ToNum(token[1]);
                     Ball b = Instantiate(AllBalls[t]).AddComponent<Ball>();
                     b.num = t;
                     b.initPos = p;
@@ -157,9 +157,9 @@ public class MainGame : MonoBehaviour {
                     }
                     balls.Add(b);
                 }
-                if (line.Length == 4 || line.Length == 6) {
-                    int q = ToNum(line[line.Length - 2]) * xx + ToNum(line[line.Length - 3]);
-                    int s = line[line.Length - 1] - '0';
+                if (token.Length == 4 || token.Length == 6) {
+                    int q = ToNum(token[token.Length - 2]) * xx + ToNum(token[token.Length - 3]);
+                    int s = token[token.Length - 1] - '0';
                     // Target packing: side in bits 16 and up, ball number in bits 12-15, cell in
                     // bits 0-11. Cells must stay below 4096 and ball numbers below 16.
                     targets.Add(s << 16 | t << 12 | q);
@@ -185,44 +185,44 @@ public class MainGame : MonoBehaviour {
                     }
                 }
             }
-            else if (line[0] == 'p' || line[0] == 'w') {
+            else if (token[0] == 'p' || token[0] == 'w') {
                 int p, q, s, t;
-                if (line.Length == 3) {
-                    p = q = ToNum(line[1]);
-                    s = t = ToNum(line[2]);
+                if (token.Length == 3) {
+                    p = q = ToNum(token[1]);
+                    s = t = ToNum(token[2]);
                 }
-                else if (line.Length == 4) {
-                    p = ToNum(line[1]);
-                    q = ToNum(line[2]);
-                    s = t = ToNum(line[3]);
+                else if (token.Length == 4) {
+                    p = ToNum(token[1]);
+                    q = ToNum(token[2]);
+                    s = t = ToNum(token[3]);
                 }
                 else {
-                    p = ToNum(line[1]);
-                    q = ToNum(line[2]);
-                    s = ToNum(line[3]);
-                    t = ToNum(line[4]);
+                    p = ToNum(token[1]);
+                    q = ToNum(token[2]);
+                    s = ToNum(token[3]);
+                    t = ToNum(token[4]);
                 }
                 for (int k = p; k <= q; k++) {
                     for (int l = s; l <= t; l++) {
-                        state[l * xx + k] = line[0] == 'p' ? -1 : -2;
+                        state[l * xx + k] = token[0] == 'p' ? -1 : -2;
                     }
                 }
             }
-            else if (line[0] == 'h' || line[0] == 'i') {
-                int p = ToNum(line[1]), q = ToNum(line[2]);
-                state[q * xx + p] = line[0] == 'h' ? -4 : -6;
-                others.Push(Instantiate(line[0] == 'h' ? dirt : ice2, new Vector3(x + 0.5f + p, (line[0] == 'h' ? 0.001f : 0.5f), y + 0.5f + q), Quaternion.Euler(90, 0, 0)));
+            else if (token[0] == 'h' || token[0] == 'i') {
+                int p = ToNum(token[1]), q = ToNum(token[2]);
+                state[q * xx + p] = token[0] == 'h' ? -4 : -6;
+                others.Push(Instantiate(token[0] == 'h' ? dirt : ice2, new Vector3(x + 0.5f + p, (token[0] == 'h' ? 0.001f : 0.5f), y + 0.5f + q), Quaternion.Euler(90, 0, 0)));
             }
-            else if (line[0] == 'g') {
+            else if (token[0] == 'g') {
                 // Group indices are single decimal digits, so only the first ten balls can be
                 // grouped.
-                Ball k = balls[line[1] - '0'];
-                for (int l = 2; l < line.Length; l++) {
-                    k.AddChild(balls[line[l] - '0']);
+                Ball k = balls[token[1] - '0'];
+                for (int l = 2; l < token.Length; l++) {
+                    k.AddChild(balls[token[l] - '0']);
                 }
             }
-            else if (line[0] == '*') {
-                minimum = int.Parse(line.Substring(1));
+            else if (token[0] == '*') {
+                minimum = int.Parse(token.Substring(1));
             }
         }
         // Existing wall and line objects are reused before new ones are instantiated; leftovers
