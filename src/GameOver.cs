@@ -16,8 +16,8 @@ public class GameOver : MonoBehaviour {
         if (r == 0 || (r & 255) > move) {
             r = minimum << 8 | (move > 255 ? 255 : move);
         }
-        // Unlocks up to three following stages, but never past the chapter's 19th stage. Example:
-        // index 18 unlocks 19 only.
+        // Unlocks up to three following stages, but never past the chapter's 20th stage. Example:
+        // index 18 unlocks 19 and 20.
         for (int i = 1; i <= 3 && (index - 1) % 20 + i < 20; i++) {
             if (!PlayerPrefs.HasKey("s" + (index + i))) {
                 PlayerPrefs.SetInt("s" + (index + i), 0);
